@@ -529,7 +529,7 @@ public class CgnatBypassApp
                         case "forward":
                             if (!config.PortForwards.Contains(value))
                             {
-                                if (i == 1 || args[i - 2] != "--forward") config.PortForwards.Clear();
+                                if (i < 3 || args[i - 3] != "--forward") config.PortForwards.Clear();
                                 config.PortForwards.Add(value);
                             }
                             break;
