@@ -71,7 +71,6 @@ public class CgnatBypassAppWindow : Window
         _keyFileChooser = new FileChooserButton("Select Private Key File", FileChooserAction.Open);
         keyFileBox.PackStart(_keyFileChooser, true, true, 0);
         _passwordAuthRadio.Toggled += (sender, args) => ToggleAuthFields();
-        ToggleAuthFields();
         var portsFrame = new Frame("Port Forwarding Rules");
         mainVBox.PackStart(portsFrame, true, true, 0);
         var portsHBox = new HBox(false, 5) { BorderWidth = 5 };
@@ -108,6 +107,7 @@ public class CgnatBypassAppWindow : Window
         scrolledWindow.Add(_logTextView);
         Log("Application initialized. Ready to connect.");
         ShowAll();
+        ToggleAuthFields();
     }
 
     private void ToggleAuthFields()
