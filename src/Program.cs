@@ -374,7 +374,8 @@ public class CgnatBypassApp
 
     private static void RunGui()
     {
-        Gtk.Application.Init();
+        string[] gtkArgs = new string[0];
+        if (!Gtk.Application.InitCheck("CgnatBypassTool", ref gtkArgs)) throw new Exception("Cannot open display");
         new CgnatBypassAppWindow();
         Gtk.Application.Run();
     }
