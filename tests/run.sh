@@ -52,7 +52,4 @@ mkdir -p /run/sshd
 for _ in $(seq 50); do [ -s "$work/sshd.pid" ] && break; sleep 0.1; done
 
 export SSH_TEST_HOST=127.0.0.1 SSH_TEST_PORT=$port SSH_TEST_USER=$user SSH_TEST_PASS=$pass SSH_TEST_KEY=$work/user_key
-set +e
 dotnet test tests/CgnatBypassTool.Tests "$@"
-rc=$?
-exit $rc
