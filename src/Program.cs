@@ -135,19 +135,21 @@ public class CgnatBypassAppWindow : Window
         _connectButton.Label = "Connecting...";
         UpdateStatus("Status: Connecting...", "orange");
         Log($"Attempting to connect to {_hostEntry.Text}:{_portSpinButton.ValueAsInt}...");
+        string host = _hostEntry.Text;
+        int port = _portSpinButton.ValueAsInt;
+        string user = _userEntry.Text;
+        bool isPasswordAuth = _passwordAuthRadio.Active;
+        string password = _passwordEntry.Text;
+        string keyFilePath = _keyFileChooser.Filename;
 
         await Task.Run(() =>
         {
             try
             {
-                string host = _hostEntry.Text;
-                int port = _portSpinButton.ValueAsInt;
-                string user = _userEntry.Text;
                 AuthenticationMethod authMethod;
 
-                if (_passwordAuthRadio.Active)
+                if (isPasswordAuth)
                 {
-                    string password = _passwordEntry.Text;
                     if (string.IsNullOrEmpty(password))
                     {
                         Application.Invoke((s, a) => Log("Error: Password cannot be empty."));
@@ -157,7 +159,6 @@ public class CgnatBypassAppWindow : Window
                 }
                 else
                 {
-                    string keyFilePath = _keyFileChooser.Filename;
                     if (string.IsNullOrEmpty(keyFilePath) || !File.Exists(keyFilePath))
                     {
                         Application.Invoke((s, a) => Log($"Error: Private key file not found at '{keyFilePath}'."));
@@ -186,7 +187,13 @@ public class CgnatBypassAppWindow : Window
                             uint localPort = (uint)model.GetValue(iter, 1);
                             var port = new ForwardedPortRemote(remotePort, "127.0.0.1", localPort);
                             _sshClient.AddForwardedPort(port);
-                            port.Start();
+                            try { port.Start(); }
+                            catch (Exception ex)
+                            {
+                                Log($"Error: {ex.Message}");
+                                Disconnect(true);
+                                return true;
+                            }
                             _forwardedPorts.Add(port);
                             Log($"Forwarding remote (VPS) port {remotePort} to local port {localPort}.");
                             return false;
@@ -305,6 +312,7 @@ public class CgnatBypassAppWindow : Window
         _passwordAuthRadio.Sensitive = isSensitive;
         _keyAuthRadio.Sensitive = isSensitive;
         _keyFileChooser.Sensitive = isSensitive;
+        _connectButton.Sensitive = isSensitive;
     }
 
     protected void OnDeleteEvent(object sender, DeleteEventArgs a)
@@ -559,7 +567,7 @@ public class CgnatBypassApp
         config.Port = int.TryParse(portStr, out int parsedPort) ? parsedPort : 22;
 
         Console.Write("Authentication method (p for password, k for key file): ");
-        string authMethod = Console.ReadLine().ToLower();
+        string authMethod = Console.ReadLine()?.ToLower();
         if (authMethod == "p")
         {
             Console.Write("Enter Password: ");

@@ -93,7 +93,7 @@ public class HeadlessTests
     {
         int display = 90;
         while (File.Exists($"/tmp/.X11-unix/X{display}") || File.Exists($"/tmp/.X{display}-lock")) display++;
-        using var tool = new Tool($"\n{Ssh.User}\n\np\n{Ssh.Pass}\n\n", $":{display}", null);
+        using var tool = new Tool("", $":{display}", null);
         string output = tool.Exit();
         Assert.Contains("GUI initialization failed", output);
         Assert.Contains("Falling back to headless mode", output);

@@ -113,6 +113,12 @@ public class WindowTests
         chooser.SetFilename(Ssh.Key);
         Assert.True(Pump(() => chooser.Filename == Ssh.Key));
         ConnectAndDisconnect(remote, "through-window");
+
+        // A VPS port that is already taken ends the connection in an error, not the program.
+        Rules.AppendValues((uint)Ssh.Serve("taken"), 80u);
+        Click();
+        Assert.True(Pump(() => Status == "Status: Error"), Log);
+        Assert.True(Ssh.Closed(remote));
         _window.Destroy();
     }
 
