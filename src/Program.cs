@@ -134,9 +134,9 @@ public class CgnatBypassAppWindow : Window
         SetSensitive(false);
         _connectButton.Label = "Connecting...";
         UpdateStatus("Status: Connecting...", "orange");
-        Log($"Attempting to connect to {_hostEntry.Text}:{_portSpinButton.ValueAsInt}...");
         string host = _hostEntry.Text;
         int port = _portSpinButton.ValueAsInt;
+        Log($"Attempting to connect to {host}:{port}...");
         string user = _userEntry.Text;
         bool isPasswordAuth = _passwordAuthRadio.Active;
         string password = _passwordEntry.Text;
