@@ -80,8 +80,8 @@ public class CgnatBypassAppWindow : Window
         _portMappingStore = new ListStore(typeof(uint), typeof(uint));
         _portMappingView = new TreeView(_portMappingStore);
         scrolledPortsWindow.Add(_portMappingView);
-        _portMappingStore.AppendValues(uint.Parse("8080"), uint.Parse("80"));
-        _portMappingStore.AppendValues(uint.Parse("3389"), uint.Parse("3389"));
+        _portMappingStore.AppendValues(8080u, 80u);
+        _portMappingStore.AppendValues(3389u, 3389u);
         _portMappingView.AppendColumn("VPS Port", new CellRendererText(), "text", 0);
         _portMappingView.AppendColumn("Local Port", new CellRendererText(), "text", 1);
         var portButtonsVBox = new VBox(true, 5);
